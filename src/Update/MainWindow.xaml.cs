@@ -24,6 +24,7 @@ namespace Update
     {
         private long upsize;
         private string downloadpath = string.Empty;
+        private bool downloaded;
         public MainWindow()
         {
             InitializeComponent();
@@ -32,6 +33,10 @@ namespace Update
 
         void MainWindow_Closed(object sender, EventArgs e)
         {
+            if (!downloaded)
+            {
+                return;
+            }
             var processes = System.Diagnostics.Process.GetProcesses().ToList();
             var list = processes.FindAll(m => m.ProcessName == "CC");
             if (list.Count > 0)
@@ -61,6 +66,11 @@ namespace Update
                     return;
                 }
                 Uri uri = new Uri(args[1]);
+                if (uri.Scheme != Uri.UriSchemeHttps)
+                {
+                    Msg.Text = string.Format(CultureInfo.InvariantCulture, "下载失败");
+                    return;
+                }
                 downloadpath = Path.Combine(System.Windows.Forms.Application.UserAppDataPath, "CCUpdate.exe");
                 WebClient wc = new WebClient();
                 wc.DownloadProgressChanged += (wcsender, ex) =>
@@ -89,6 +99,7 @@ namespace Update
                         Msg.Text = string.Format(CultureInfo.InvariantCulture, "下载失败");
                         return;
                     }
+                    downloaded = true;
                     this.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         this.Close();
@@ -100,6 +111,7 @@ namespace Update
             }
             catch
             {
+                Msg.Text = string.Format(CultureInfo.InvariantCulture, "下载失败");
             }
         }
         #region 打包调试
@@ -337,7 +349,7 @@ namespace Update
             }
             catch
             {
-
+                Msg.Text = string.Format(CultureInfo.InvariantCulture, "打包失败");
             }
         }
 
