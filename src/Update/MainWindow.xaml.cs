@@ -68,7 +68,7 @@ namespace Update
                 Uri uri = new Uri(args[1]);
                 if (uri.Scheme != Uri.UriSchemeHttps)
                 {
-                    Msg.Text = string.Format(CultureInfo.InvariantCulture, "下载失败");
+                    Msg.Text = "下载失败";
                     return;
                 }
                 downloadpath = Path.Combine(System.Windows.Forms.Application.UserAppDataPath, "CCUpdate.exe");
@@ -77,7 +77,7 @@ namespace Update
                 {
                     try
                     {
-                        Msg.Text = string.Format(CultureInfo.InvariantCulture, "正在下载:");
+                        Msg.Text = "正在下载:";
                         Msg2.Text = string.Format(CultureInfo.InvariantCulture, "{0}/{1}", ConvertSize(ex.BytesReceived), ConvertSize(ex.TotalBytesToReceive));
                         if (ex.TotalBytesToReceive != 0)
                         {
@@ -96,7 +96,7 @@ namespace Update
                 {
                     if (ex.Error != null)
                     {
-                        Msg.Text = string.Format(CultureInfo.InvariantCulture, "下载失败");
+                        Msg.Text = "下载失败";
                         return;
                     }
                     downloaded = true;
@@ -111,7 +111,7 @@ namespace Update
             }
             catch
             {
-                Msg.Text = string.Format(CultureInfo.InvariantCulture, "下载失败");
+                Msg.Text = "下载失败";
             }
         }
         #region 打包调试
@@ -349,7 +349,7 @@ namespace Update
             }
             catch
             {
-                Msg.Text = string.Format(CultureInfo.InvariantCulture, "打包失败");
+                Msg.Text = "打包失败";
             }
         }
 
