@@ -37,13 +37,13 @@ namespace Update
             {
                 return;
             }
-            var processes = System.Diagnostics.Process.GetProcesses().ToList();
+            var processes = Process.GetProcesses().ToList();
             var list = processes.FindAll(m => m.ProcessName == "CC");
             if (list.Count > 0)
             {
                 System.Windows.MessageBox.Show(this, "升级程序检测到CC正在运行，请先关闭CC软件。", "软件升级", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
-            processes = System.Diagnostics.Process.GetProcesses().ToList();
+            processes = Process.GetProcesses().ToList();
             list = processes.FindAll(m => m.ProcessName == "CC");
             foreach (var item in list)
             {
@@ -81,15 +81,13 @@ namespace Update
                         Msg2.Text = string.Format(CultureInfo.InvariantCulture, "{0}/{1}", ConvertSize(ex.BytesReceived), ConvertSize(ex.TotalBytesToReceive));
                         if (ex.TotalBytesToReceive != 0)
                         {
-                            float fs = ex.TotalBytesToReceive;
-                            float v = (float)(upsize + ex.BytesReceived) / fs;
+                            float v = (float)(upsize + ex.BytesReceived) / ex.TotalBytesToReceive;
                             Prog.Value = Convert.ToInt32(v * 100);
                         }
                     }
                     catch
                     {
                     }
-                    return;
                 };
 
                 wc.DownloadFileCompleted += (wcsender, ex) =>
@@ -308,14 +306,13 @@ namespace Update
 
         private string ConvertSize(long byteSize)
         {
-            string str = "";
+            string str;
             float tempf = byteSize;
             if (tempf / 1024f > 1f)
             {
                 if (tempf / 1024f / 1024f > 1f)
                 {
-                    float sint = tempf / 1024f / 1024f;
-                    str = sint.ToString("##0.00", CultureInfo.InvariantCulture) + "MB";
+                    str = (tempf / 1024f / 1024f).ToString("##0.00", CultureInfo.InvariantCulture) + "MB";
                 }
                 else
                 {
@@ -342,7 +339,7 @@ namespace Update
                 fbd.SelectedPath = Environment.CurrentDirectory;
                 if (fbd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    Compress(Path.Combine(fbd.SelectedPath, "ccupdate.upd"), thepath.ToArray());
+                    Compress(Path.Combine(fbd.SelectedPath, "ccupdate.upd"), thepath);
 
 
                 }
