@@ -73,15 +73,15 @@ namespace Update
                 }
                 downloadpath = Path.Combine(System.Windows.Forms.Application.UserAppDataPath, "CCUpdate.exe");
                 WebClient wc = new WebClient();
-                wc.DownloadProgressChanged += (wcsender, ex) =>
+                wc.DownloadProgressChanged += (wcsender, progress) =>
                 {
                     try
                     {
                         Msg.Text = "正在下载:";
-                        Msg2.Text = string.Format(CultureInfo.InvariantCulture, "{0}/{1}", ConvertSize(ex.BytesReceived), ConvertSize(ex.TotalBytesToReceive));
-                        if (ex.TotalBytesToReceive != 0)
+                        Msg2.Text = string.Format(CultureInfo.InvariantCulture, "{0}/{1}", ConvertSize(progress.BytesReceived), ConvertSize(progress.TotalBytesToReceive));
+                        if (progress.TotalBytesToReceive != 0)
                         {
-                            float v = (float)(upsize + ex.BytesReceived) / ex.TotalBytesToReceive;
+                            float v = (float)(upsize + progress.BytesReceived) / progress.TotalBytesToReceive;
                             Prog.Value = Convert.ToInt32(v * 100);
                         }
                     }
@@ -90,9 +90,9 @@ namespace Update
                     }
                 };
 
-                wc.DownloadFileCompleted += (wcsender, ex) =>
+                wc.DownloadFileCompleted += (wcsender, completed) =>
                 {
-                    if (ex.Error != null)
+                    if (completed.Error != null)
                     {
                         Msg.Text = "下载失败";
                         return;
@@ -332,14 +332,14 @@ namespace Update
         {
             try
             {
-                string[] thepath = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
+                string[] paths = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
                 FolderBrowserDialog fbd = new FolderBrowserDialog();
                 fbd.Description = "请选择要保存的文件夹。";
                 fbd.RootFolder = Environment.SpecialFolder.Desktop;
                 fbd.SelectedPath = Environment.CurrentDirectory;
                 if (fbd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    Compress(Path.Combine(fbd.SelectedPath, "ccupdate.upd"), thepath);
+                    Compress(Path.Combine(fbd.SelectedPath, "ccupdate.upd"), paths);
 
 
                 }
